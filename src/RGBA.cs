@@ -138,8 +138,9 @@ namespace Mirinex.Imaging
             return base.ToHex() + A.ToString("X2");
         }
 
-        public virtual string ToRGBA() { 
-            return $"rgba({R}, {G}, {B}, {A.ToString("0.##", ParseText.enCulture)})";
+        public override string ToRGBA() { 
+            // The alpha byte is printed as a CSS opacity from 0 to 1, so A=128 gives "0.5".
+            return $"rgba({R}, {G}, {B}, {(A / 255M).ToString("0.##", ParseText.enCulture)})";
         }
 
         public override string ToRGBA(decimal opacity)
