@@ -730,8 +730,8 @@ namespace Mirinex.Imaging
             FontFamily family,
             float fontSize)
         {
-            // Only height is checked, because wrapping already keeps lines within the box width; a
-            // word wider than the box is the one exception and gets a line by itself. Example: at
+            // Every line's width is checked as well as the height, because a word wider than the
+            // box gets a line by itself and would overflow it. Example: at
             // fontSize 40 with a multiplier of 1.2 each line takes 48, so two lines (96) fit a box
             // 100 high and three (144) do not.
             float lineHeight = fontSize * textBox.LineHeightMultiplier;
@@ -740,7 +740,8 @@ namespace Mirinex.Imaging
             // use up height.
             float totalHeight = lines.Count * lineHeight;
 
-            return totalHeight <= textBox.Height;
+            return totalHeight <= textBox.Height
+                && lines.TrueForAll(line => TextFitsInBox(line, textBox, family, fontSize));
         }
 
         /// <summary>
