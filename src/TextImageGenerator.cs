@@ -9,6 +9,7 @@
  * the last render.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -42,9 +43,9 @@ namespace Mirinex.Imaging
         /// Static, so a family resolved by one generator is reused by every later one. Keys are the
         /// requested name exactly as given, either a family name or a path containing .ttf. A name
         /// that fell back to the default family maps to that fallback, so the system lookup is not
-        /// repeated for it.
+        /// repeated for it. Concurrent, as generators may render on several threads at once.
         /// </summary>
-        private static Dictionary<string, FontFamily> _fontCache = new();
+        private static ConcurrentDictionary<string, FontFamily> _fontCache = new();
 
         /// <summary>
         /// Gets the width of the generated image.
@@ -407,9 +408,15 @@ namespace Mirinex.Imaging
             else if (fontFamilyName.Contains(".ttf"))
             {
                 // Loads the file into a fresh collection. Only a non-default family is cached and
-                // marked found. Otherwise the path string itself goes to the system font lookup
-                // below.
-                family = new FontCollection().Add(fontFamilyName);
+                // marked found. Otherwise, or when the file is missing or unreadable, the path
+                // string itself goes to the system font lookup below.
+                try
+                {
+                    family = new FontCollection().Add(fontFamilyName);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FontException)
+                {
+                }
                 if(family != default)
                 {
                     foundFont = true;

@@ -7,9 +7,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
-// The generator's font cache is a plain static dictionary, so tests render one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Mirinex.Imaging.Tests
 {
     public class RenderTests
