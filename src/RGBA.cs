@@ -190,7 +190,7 @@ namespace Mirinex.Imaging
             if (percent < 0) percent = 0;
             // Splits 0..1 into colors.Length - 1 equal segments, so at least two colors are
             // needed; with one, the decimal division by zero throws DivideByZeroException.
-            decimal partPercent = (decimal)1 / (colors.Length - 1);
+            decimal partPercent = 1M / (colors.Length - 1);
             int partIndex = (int)(percent / partPercent);
             // Percent 1 would land one past the last segment, so it is pulled back into the last
             // one.
