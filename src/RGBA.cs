@@ -160,21 +160,21 @@ namespace Mirinex.Imaging
             if (percent < 0) percent = 0;
             // The percent is cut to whole percent and scaled to a step count from 0 to 1000, so
             // 0.257 becomes 25 and then 250; each channel moves by (end - start) / 1000 per step.
-            int intPercent = (int)(percent * 100) * 10;
-            decimal decPercent = 1000;
-            decimal redChangePerPercent = (end.R - start.R) / decPercent;
-            decimal greenChangePerPercent = (end.G - start.G) / decPercent;
-            decimal blueChangePerPercent = (end.B - start.B) / decPercent;
-            decimal aChangePerPercent = (end.A - start.A) / decPercent;
+            int step = (int)(percent * 100) * 10;
+            decimal stepCount = 1000;
+            decimal redChangePerStep = (end.R - start.R) / stepCount;
+            decimal greenChangePerStep = (end.G - start.G) / stepCount;
+            decimal blueChangePerStep = (end.B - start.B) / stepCount;
+            decimal aChangePerStep = (end.A - start.A) / stepCount;
             // With start R=0, end R=200 and 250 steps, R = 0 + 0.2 * 250 = 50. The byte casts drop
             // fractions, results stay between the two endpoint channels, percent 1 returns end
             // exactly, and a new RGBA is returned with the inputs left unchanged.
             return new RGBA
             {
-                R = (byte)(start.R + redChangePerPercent * intPercent),
-                G = (byte)(start.G + greenChangePerPercent * intPercent),
-                B = (byte)(start.B + blueChangePerPercent * intPercent),
-                A = (byte)(start.A + aChangePerPercent * intPercent),
+                R = (byte)(start.R + redChangePerStep * step),
+                G = (byte)(start.G + greenChangePerStep * step),
+                B = (byte)(start.B + blueChangePerStep * step),
+                A = (byte)(start.A + aChangePerStep * step),
             };
 
         }
